@@ -1,5 +1,8 @@
 namespace ZalsaRia.Speech;
 
+/// <summary>The languages announcements are made in: es-AR, Mandarin and Korean.</summary>
+public enum AnnouncementLanguage { Es, Zh, Ko }
+
 /// <summary>
 /// Tags, native names and codes of the announcement languages.
 /// </summary>

@@ -29,7 +29,7 @@ public static class ChineseAmountVerbalizer
         options ??= VerbalizerOptions.Default;
         AmountRules.ThrowIfInvalid(amount);
         var (pesos, cents) = AmountRules.Split(amount);
-        var announceCents = options.Cents == CentsMode.Always && cents > 0;
+        var announceCents = options.Cents == CentsMode.Spoken && cents > 0;
 
         if (pesos == 0 && announceCents)
             return Number(cents) + "分";

@@ -5,4 +5,6 @@ public sealed class InMemoryClientStateStore : IClientStateStore
 {
     public long? LastSequence { get; set; }
     public string? LedgerEpoch { get; set; }
+
+    public void Flush() { }
 }

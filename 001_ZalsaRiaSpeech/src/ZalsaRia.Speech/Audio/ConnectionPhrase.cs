@@ -1,5 +1,8 @@
 namespace ZalsaRia.Speech;
 
+/// <summary>The two connection notices: the link went down, and it came back.</summary>
+public enum ConnectionNoticeKind { Lost, Restored }
+
 /// <summary>
 /// The connection-status notices as announcement phrases, keyed the same
 /// way as the other phrases so they travel the same audio path.

@@ -7,6 +7,8 @@ public enum AnnouncementMode
 {
     Standard,
     Cierre,
+    Brief,
+    Detailed,
 }
 
 /// <summary>

@@ -7,6 +7,9 @@ public enum ConnectionState
     Connected,
     Reconnecting,
 
+    /// <summary>Connected, and catching up on the events missed while away.</summary>
+    ResumingMissedEvents,
+
     /// <summary>The server is reachable, but announcements are not verified as arriving through this connection.</summary>
     Unverified,
 

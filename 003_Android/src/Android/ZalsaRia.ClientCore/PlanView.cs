@@ -12,7 +12,7 @@ public static class PlanView
     /// connection already reports that a subscription is required.</summary>
     public static bool Show(PlanStatus? plan, ConnectionState state)
         => plan is not null
-        && (plan.Kind != PlanKind.Lapsed || state != ConnectionState.SubscriptionRequired);
+        && (plan.Kind != PlanKind.Expired || state != ConnectionState.SubscriptionRequired);
 
     /// <summary>Whole days left until <paramref name="until"/> on <paramref name="today"/>, never negative —
     /// "ends today" is 0 days.</summary>
@@ -22,8 +22,8 @@ public static class PlanView
     public static bool NeedsAttention(PlanStatus plan, DateTime today) => plan.Kind switch
     {
         PlanKind.Free => true,
-        PlanKind.Lapsed => true,
-        PlanKind.Starting => !plan.Subscribed && plan.Until is { } until && DaysLeft(until, today) <= SoonDays,
+        PlanKind.Expired => true,
+        PlanKind.Trial => !plan.Subscribed && plan.Until is { } until && DaysLeft(until, today) <= SoonDays,
         _ => false,
     };
 

@@ -1,6 +1,7 @@
 using System.Threading.Channels;
 using ZalsaRia.Contracts.Delivery;
 using ZalsaRia.Speech;
+using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
 
 namespace ZalsaRia.ClientCore;
@@ -476,7 +477,7 @@ public sealed class ZalsaRiaClient : IAsyncDisposable
     {
         IngestionHealth.Healthy => ConnectionState.Connected,
         IngestionHealth.AuthorizationRequired => ConnectionState.AuthorizationRequired,
-        IngestionHealth.SubscriptionOrBillingRequired => ConnectionState.SubscriptionRequired,
+        IngestionHealth.SubscriptionRequired => ConnectionState.SubscriptionRequired,
         _ => ConnectionState.Unverified,
     };
 
