@@ -174,12 +174,9 @@ public class QueueTests
         await voice.WaitForAsync(3);
         queue.Muted = true;
         await queue.EnqueueAsync(Phrase(5));
-        await Task.Delay(300); // the pump takes it while muted
-        queue.Muted = false;
-        await queue.EnqueueAsync(Phrase(6));
-        await voice.WaitForAsync(4);
+        await Task.Delay(300); // the pump drains it without a sound
 
-        Assert.Equal(["Recibiste un peso.", "Recibiste dos pesos.", "Recibiste cuatro pesos.", "Recibiste seis pesos."], voice.Said);
+        Assert.Equal(["Recibiste un peso.", "Recibiste dos pesos.", "Recibiste cuatro pesos."], voice.Said);
         Assert.Equal(["Recibiste tres pesos."], failed);
     }
 

@@ -232,6 +232,8 @@ public sealed class ZalsaRiaClient : IAsyncDisposable
             // The 403 body, if there was one, is not attached to HubException — say what we know instead of "unknown".
             Diagnostic?.Invoke("access denied by the server (403)");
             SetState(ConnectionState.AuthorizationRequired);
+            // Closed, so that RetryNowAsync can connect again once the device is paired anew.
+            await _connection.StopAsync(CancellationToken.None).ConfigureAwait(false);
             DeviceTokenRejected?.Invoke();
             return false;
         }
