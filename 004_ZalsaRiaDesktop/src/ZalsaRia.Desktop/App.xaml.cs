@@ -1,3 +1,4 @@
+using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Windows;
@@ -111,6 +112,8 @@ public partial class App : Application, IAppCommands
     protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        // Velopack's install and update hooks end the process here; a normal start goes on.
+        Velopack.VelopackApp.Build().Run();
 
         _singleInstance = new Mutex(true, "Local\\ZalsaRia.Desktop", out var first);
         if (!first)
@@ -216,7 +219,7 @@ public partial class App : Application, IAppCommands
                 _window?.Refresh();
                 _watch.Update(ConnectionWatch.Of(s));
                 CheckConnection();
-                if (s is ConnectionState.Backoff or ConnectionState.TokenInvalid or ConnectionState.Stopped)
+                if (s is ConnectionState.Disconnected or ConnectionState.AuthorizationRequired or ConnectionState.SubscriptionRequired)
                     _tray.ShowBalloon(
                         Brand.Name + " · " + Strings.StateLabel(s),
                         Strings.StateDetail(s),
@@ -231,7 +234,7 @@ public partial class App : Application, IAppCommands
                     TodayList.Add(Recent, ev);
                 _window?.Refresh();
                 if (PaymentNotice.ShouldShow(Notices.Screen(ev.Announcement.Channel), ev.Outcome))
-                    _toast.Show(Strings.ToastTitle(ev.Announcement.Channel), MainWindow.FormatAmount(ev.Announcement.Amount));
+                    _toast.Show(Strings.ToastTitle(ev.Announcement.Channel), ZalsaRia.Desktop.MainWindow.FormatAmount(ev.Announcement.Amount));
             });
         _client.TodayLoaded += today =>
             Dispatcher.BeginInvoke(() =>
@@ -254,7 +257,7 @@ public partial class App : Application, IAppCommands
         _planTimer.Start();
 
         _watch = new ConnectionWatch(() => config.ConnectionNotices with { Enabled = ConnectionNotices.Any });
-        _watch.Update(LinkHealth.Stable);
+        _watch.Update(LinkHealth.Up);
         _connectionTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
         _connectionTimer.Tick += (_, _) => CheckConnection();
         _connectionTimer.Start();
@@ -301,7 +304,7 @@ public partial class App : Application, IAppCommands
     /// leads nowhere.
     /// </summary>
     public static bool HasPremium(AnnouncementLanguage lang)
-        => lang is AnnouncementLanguage.EsAr or AnnouncementLanguage.EnUs;
+        => lang is AnnouncementLanguage.Es;
 
     /// <summary>
     /// The better voice is a downloaded file, not something already on the
@@ -349,7 +352,7 @@ public partial class App : Application, IAppCommands
         Interlocked.Exchange(ref _pack, null)?.Dispose();
         SetPremiumStatus(new PremiumVoiceStatus(PremiumVoiceState.Unavailable, null, 0));
         if (!HasPremium(lang)) return;
-        var name = VoicePackPlan.PackName(lang, AnnouncementMode.Announced);
+        var name = VoicePackPlan.PackName(lang, AnnouncementMode.Standard);
         var path = Path.Combine(LocalStore.VoicesDir, name + ".zip");
         if (File.Exists(path)) LoadPack(path);
         var site = _downloadSite;
@@ -422,7 +425,7 @@ public partial class App : Application, IAppCommands
 
     public IDesktopVoice? Voice => _voice;
     public LocalStore Store => _store;
-    public VerbalizerOptions Verbalizer => new(_cents, true, AnnouncementMode.Announced, Language);
+    public VerbalizerOptions Verbalizer => new(_cents, true, AnnouncementMode.Standard, Language);
     public UiStrings Strings => UiStrings.For(Language);
     public ConnectionState State => _client!.State;
     public string? Account => _client!.Device?.DisplayName;
@@ -620,7 +623,7 @@ public partial class App : Application, IAppCommands
     }
 
     public void TestPaymentToast()
-        => _toast.Show(Strings.PaymentToastTitle, MainWindow.FormatAmount(24500));
+        => _toast.Show(Strings.PaymentToastTitle, ZalsaRia.Desktop.MainWindow.FormatAmount(24500));
 
     private void CheckClosing()
     {
@@ -768,9 +771,9 @@ public partial class App : Application, IAppCommands
         var url = VoiceFeedback.WhatsAppUrl(
             amount: amount,
             phrase: phrase,
-            lang: Language,
-            version: Version,
-            developerPhone: DeveloperContact);
+            language: Language,
+            appVersion: Version,
+            number: DeveloperContact);
 
         try
         {

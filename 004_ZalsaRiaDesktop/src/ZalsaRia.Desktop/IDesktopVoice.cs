@@ -16,7 +16,7 @@ public interface IDesktopVoice : IVoice, IDisposable
     /// <summary>Idioma de la voz actual; null si no eligió una en especial.</summary>
     AnnouncementLanguage? CurrentLanguage { get; }
 
-    bool HasVoiceFor(AnnouncementLanguage lang);
+    bool Speaks(AnnouncementLanguage lang);
     IReadOnlyList<string> InstalledVoices(AnnouncementLanguage lang);
     void SelectVoice(string name, AnnouncementLanguage lang);
 }

@@ -10,3 +10,6 @@ public enum PremiumVoiceState
     /// <summary>En disco y verificada.</summary>
     Ready,
 }
+
+/// <summary>Estado de la voz argentina: si está lista, cuál es y cuánto se descargó.</summary>
+public sealed record PremiumVoiceStatus(PremiumVoiceState State, string? Voice, int Percent);

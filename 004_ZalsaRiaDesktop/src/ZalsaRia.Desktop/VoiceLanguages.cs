@@ -16,16 +16,16 @@ public static class VoiceLanguages
     /// </summary>
     public static IReadOnlyList<string> Preferred(AnnouncementLanguage lang) => lang switch
     {
-        AnnouncementLanguage.Chinese => new[] { "zh-CN", "zh-TW", "zh-HK" },
-        AnnouncementLanguage.Korean => ["ko-KR"],
+        AnnouncementLanguage.Zh => new[] { "zh-CN", "zh-TW", "zh-HK" },
+        AnnouncementLanguage.Ko => ["ko-KR"],
         _ => new[] { "es-AR", "es-US", "es-MX", "es-419", "es-ES" },
     };
 
     /// <summary>Prefijo BCP-47 de un idioma (ej. "es").</summary>
     public static string Prefix(AnnouncementLanguage lang) => lang switch
     {
-        AnnouncementLanguage.Chinese => "zh",
-        AnnouncementLanguage.Korean => "ko",
+        AnnouncementLanguage.Zh => "zh",
+        AnnouncementLanguage.Ko => "ko",
         _ => "es",
     };
 

@@ -54,7 +54,7 @@ public partial class MainWindow : Window
         ClosingTimeBox.SelectedItem = saved;
         ClosingTimeBox.IsEnabled = state.ClosingEnabled;
         ((AnnouncementLanguages.Parse(state.Language) switch
-        { AnnouncementLanguage.Chinese => LangZh, AnnouncementLanguage.Korean => LangKo, _ => LangEs }).IsChecked) = true;
+        { AnnouncementLanguage.Zh => LangZh, AnnouncementLanguage.Ko => LangKo, _ => LangEs }).IsChecked) = true;
         (state.SpeakingRate < 0.95 ? RateSlow : state.SpeakingRate > 1.05 ? RateFast : RateNormal).IsChecked = true;
         BuildWaveAnimation();
         Sticker.RenderTransform = new TransformGroup
@@ -227,8 +227,8 @@ public partial class MainWindow : Window
         List<HandledEvent> events;
         lock (App.Recent) events = App.Recent.ToList();
         var last = events.FirstOrDefault(e => e.Outcome is EventOutcome.Announced
-            or EventOutcome.Muted or EventOutcome.VoiceMissing
-            or EventOutcome.Deferred);
+            or EventOutcome.Muted or EventOutcome.VoiceOff
+            or EventOutcome.Earlier);
         var connected = _app.State == ConnectionState.Connected;
         var busy = _app.IsSpeaking;
 
@@ -305,9 +305,9 @@ public partial class MainWindow : Window
                 new HistoryRow(time, amount, Res("Ink950Brush"), "✓", Upper(t.Announced), Res("OkBrush"), null),
             EventOutcome.Muted =>
                 new HistoryRow(time, amount, Res("Ink950Brush"), "×", Upper(t.MutedOut), Res("WarnBrush"), t.MutedWhy),
-            EventOutcome.VoiceMissing =>
+            EventOutcome.VoiceOff =>
                 new HistoryRow(time, amount, Res("Ink950Brush"), "·", Upper(t.VoiceOff), Res("Ink700Brush"), t.VoiceOffWhy),
-            EventOutcome.Deferred =>
+            EventOutcome.Earlier =>
                 new HistoryRow(time, amount, Res("Ink950Brush"), "·", Upper(t.Earlier), Res("Ink700Brush"), t.EarlierWhy),
             _ =>
                 new HistoryRow(time, amount, Res("MutedBrush"), "·", Upper(t.Stale), Res("MutedBrush"), t.StaleWhy),
@@ -322,7 +322,7 @@ public partial class MainWindow : Window
         var language = AnnounceLanguage;
         var premiumVoice = _app.PremiumVoice;
         var hasPremium = App.HasPremium(language)
-            && premiumVoice.State is PremiumVoiceState.Installed or PremiumVoiceState.Downloading;
+            && premiumVoice.State is PremiumVoiceState.Ready or PremiumVoiceState.Downloading;
         var usePremium = hasPremium && _app.Store.State.UsePremiumVoice;
         _premiumItem = hasPremium ? string.Format(t.PremiumItem, premiumVoice.Voice ?? "Fina") : null;
 
@@ -551,9 +551,9 @@ public partial class MainWindow : Window
     private void Language_Checked(object sender, RoutedEventArgs e)
     {
         if (_loading) return;
-        _app.SetLanguage(sender == LangZh ? AnnouncementLanguage.Chinese
-            : sender == LangKo ? AnnouncementLanguage.Korean
-            : AnnouncementLanguage.Spanish);
+        _app.SetLanguage(sender == LangZh ? AnnouncementLanguage.Zh
+            : sender == LangKo ? AnnouncementLanguage.Ko
+            : AnnouncementLanguage.Es);
     }
 
     private void Rate_Checked(object sender, RoutedEventArgs e)
