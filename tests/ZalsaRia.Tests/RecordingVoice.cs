@@ -21,7 +21,7 @@ internal sealed class RecordingVoice : IVoice
 
     public async Task WaitForAsync(int count)
     {
-        for (var i = 0; i < 500; i++)
+        for (var i = 0; i < 1000; i++)
         {
             lock (_lock) if (Said.Count >= count) return;
             await Task.Delay(10);

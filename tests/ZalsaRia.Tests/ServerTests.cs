@@ -196,7 +196,11 @@ public class ClientAgainstStandInTests
         await using var server = await StandInServer.StartAsync(port);
         await Task.Delay(200);
         Assert.Equal(ConnectionState.Disconnected, client.Client.State);
-        await client.Client.RetryNowAsync();
-        await client.WaitForStateAsync(ConnectionState.Connected);
+        // Asked again until it takes: a request that lands before the backoff wait starts is a no-op.
+        await Eventually.TrueAsync(() =>
+        {
+            _ = client.Client.RetryNowAsync();
+            return client.Client.State == ConnectionState.Connected;
+        }, "Connected after RetryNowAsync");
     }
 }
