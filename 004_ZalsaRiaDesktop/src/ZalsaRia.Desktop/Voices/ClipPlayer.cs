@@ -29,8 +29,11 @@ public sealed class ClipPlayer(Func<int> volume, Func<double> rate) : IDisposabl
         await _one.WaitAsync(ct);
         var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         TypedEventHandler<MediaPlayer, object> ended = (_, _) => done.TrySetResult();
+        // Opening the media resets the rate, so it is set once the clip is open.
+        TypedEventHandler<MediaPlayer, object> opened = (player, _) => player.PlaybackSession.PlaybackRate = rate();
         TypedEventHandler<MediaPlayer, MediaPlayerFailedEventArgs> failed =
             (_, e) => done.TrySetException(new InvalidOperationException($"audio: {e.Error} {e.ErrorMessage}"));
+        _player.MediaOpened += opened;
         _player.MediaEnded += ended;
         _player.MediaFailed += failed;
         try
@@ -38,7 +41,6 @@ public sealed class ClipPlayer(Func<int> volume, Func<double> rate) : IDisposabl
             using var source = MediaSource.CreateFromStream(stream, contentType);
             _player.Source = source;
             _player.Volume = Math.Clamp(volume(), 0, 100) / 100.0;
-            _player.PlaybackSession.PlaybackRate = rate();
             using (ct.Register(() => { _player.Pause(); done.TrySetCanceled(ct); }))
             {
                 _player.Play();
@@ -47,6 +49,7 @@ public sealed class ClipPlayer(Func<int> volume, Func<double> rate) : IDisposabl
         }
         finally
         {
+            _player.MediaOpened -= opened;
             _player.MediaEnded -= ended;
             _player.MediaFailed -= failed;
             _player.Source = null;
