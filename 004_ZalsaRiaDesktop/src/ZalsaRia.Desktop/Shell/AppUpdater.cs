@@ -25,7 +25,7 @@ public sealed class AppUpdater(string updateUrl, Action<string> log) : IDisposab
     public async Task<CheckResult> CheckNowAsync(Action<string> installing)
     {
         if (_manager is not { IsInstalled: true } manager) return CheckResult.NotInstalled;
-        if (!await _one.WaitAsync(0)) return CheckResult.UpToDate; // ya hay una búsqueda en curso
+        await _one.WaitAsync(); // una búsqueda por vez: la pedida a mano espera a la automática
         try
         {
             if (await manager.CheckForUpdatesAsync() is not { } update) return CheckResult.UpToDate;
