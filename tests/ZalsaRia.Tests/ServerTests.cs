@@ -89,6 +89,103 @@ public class ClientAgainstStandInTests
     }
 
     [Fact]
+    public async Task A_live_transfer_before_the_resume_does_not_skip_the_missed_ones()
+    {
+        await using var server = await StandInServer.StartAsync();
+        await server.PostTransferAsync(1m);
+        await server.PostTransferAsync(2m, deliver: false);
+        await using var client = new TestClient(server.Url, StandInServer.DevToken, new InMemoryClientStateStore { LastSequence = 1 });
+        // Pushed while the device info is still being fetched, before the resume asks for what was missed.
+        client.Client.DeviceInfoChanged += _ =>
+        {
+            server.PostTransferAsync(3m).GetAwaiter().GetResult();
+            SpinWait.SpinUntil(() => client.Handled.Count > 0, TimeSpan.FromMilliseconds(500));
+        };
+
+        await client.Client.StartAsync();
+        await client.WaitForHandledAsync(2);
+        Assert.Equal([2L, 3L], client.Handled.Select(e => e.Announcement.Sequence));
+        await client.Voice.WaitForAsync(2);
+        Assert.Equal(["Recibiste dos pesos.", "Recibiste tres pesos."], client.Voice.Said);
+    }
+
+    [Fact]
+    public async Task A_failed_catch_up_after_connecting_or_reconnecting_is_tried_again()
+    {
+        var first = await StandInServer.StartAsync();
+        await using var client = new TestClient(first.Url, StandInServer.DevToken);
+        var calls = 0;
+        // The first connection's and the reconnection's device info fail once each.
+        client.Client.DeviceInfoChanged += _ =>
+        {
+            if (++calls is 1 or 3) throw new InvalidOperationException("device info failed");
+        };
+
+        await client.Client.StartAsync();
+        await client.WaitForStateAsync(ConnectionState.Connected);
+
+        var port = first.Url.Port;
+        await first.DisposeAsync();
+        await client.WaitForStateAsync(ConnectionState.Reconnecting);
+        await using var restarted = await StandInServer.StartAsync(port);
+        await client.WaitForStateAsync(ConnectionState.Connected);
+        await restarted.PostTransferAsync(9m);
+        await client.Voice.WaitForAsync(1);
+        Assert.Equal(["Recibiste nueve pesos."], client.Voice.Said);
+    }
+
+    [Fact]
+    public async Task A_resume_after_a_gap_that_fails_does_not_stop_the_announcements()
+    {
+        var store = new HeldStore();
+        var first = await StandInServer.StartAsync();
+        await using var client = new TestClient(first.Url, StandInServer.DevToken, store);
+        await client.Client.StartAsync();
+
+        await first.PostTransferAsync(1m, deliver: false);
+        store.Hold = true;
+        await first.PostTransferAsync(2m);          // a gap: its resume is held until the connection is gone
+        await store.Held.WaitAsync();
+        var port = first.Url.Port;
+        await first.DisposeAsync();
+        await client.WaitForStateAsync(ConnectionState.Reconnecting);
+        store.Go.Release();
+
+        await using var restarted = await StandInServer.StartAsync(port);
+        await client.WaitForStateAsync(ConnectionState.Connected);
+        await restarted.PostTransferAsync(6m);
+        await client.Voice.WaitForAsync(1);
+        Assert.Equal(["Recibiste seis pesos."], client.Voice.Said);
+    }
+
+    /// <summary>A store whose epoch, once held, is read only when the test lets it: a resume caught before it asks.</summary>
+    private sealed class HeldStore : IClientStateStore
+    {
+        private string? _epoch;
+        public volatile bool Hold;
+        public SemaphoreSlim Held { get; } = new(0);
+        public SemaphoreSlim Go { get; } = new(0);
+        public long? LastSequence { get; set; }
+
+        public string? LedgerEpoch
+        {
+            get
+            {
+                if (Hold)
+                {
+                    Hold = false;
+                    Held.Release();
+                    Go.Wait();
+                }
+                return _epoch;
+            }
+            set => _epoch = value;
+        }
+
+        public void Flush() { }
+    }
+
+    [Fact]
     public async Task A_new_ledger_epoch_rebases_without_announcing_old_events()
     {
         var store = new InMemoryClientStateStore();

@@ -95,8 +95,18 @@ public sealed class ZalsaRiaClient : IAsyncDisposable
 
         _connection.Reconnected += async _ =>
         {
-            await RefreshDeviceInfoAsync(_cts.Token).ConfigureAwait(false);
-            await ResumeAsync(_cts.Token).ConfigureAwait(false);
+            try
+            {
+                await RefreshDeviceInfoAsync(_cts.Token).ConfigureAwait(false);
+                await ResumeAsync(_cts.Token).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (!_cts.IsCancellationRequested)
+            {
+                // Not caught up: closed, so that the connect loop (from Closed) connects and resumes anew.
+                Diagnostic?.Invoke($"resume after reconnect failed: {ex.GetType().Name}: {ex.Message}");
+                await _connection.StopAsync(CancellationToken.None).ConfigureAwait(false);
+                return;
+            }
             await LoadTodayAsync(_cts.Token).ConfigureAwait(false);
             await RefreshPlanAsync().ConfigureAwait(false);
         };
@@ -181,7 +191,9 @@ public sealed class ZalsaRiaClient : IAsyncDisposable
     {
         var policy = new ForeverBackoffPolicy();
         long attempt = 0;
-        while (!ct.IsCancellationRequested && _connection.State == HubConnectionState.Disconnected)
+        // Also while connected but not caught up: TryConnectOnceAsync then asks again over the open connection.
+        while (!ct.IsCancellationRequested
+               && (_connection.State == HubConnectionState.Disconnected || State == ConnectionState.Disconnected))
         {
             // RetryNowAsync cancels only this wait, never a supervisor tied to the client lifetime.
             var delay = policy.NextRetryDelay(new RetryContext { PreviousRetryCount = attempt++ }) ?? TimeSpan.FromSeconds(30);
@@ -218,7 +230,10 @@ public sealed class ZalsaRiaClient : IAsyncDisposable
         try
         {
             SetState(ConnectionState.Connecting);
-            await _connection.StartAsync(ct).ConfigureAwait(false);
+            if (_connection.State == HubConnectionState.Disconnected)
+            {
+                await _connection.StartAsync(ct).ConfigureAwait(false);
+            }
             _resumed = false;
             SetState(ConnectionState.ResumingMissedEvents);
             await RefreshDeviceInfoAsync(ct).ConfigureAwait(false);
@@ -375,8 +390,9 @@ public sealed class ZalsaRiaClient : IAsyncDisposable
                 bool gap;
                 try
                 {
-                    // A hole after a resumed connection means missed events: resume rather than jump ahead in time.
-                    gap = _resumed && _state.LastSequence is { } last && ann.Sequence > last + 1;
+                    // A hole means missed events: resume rather than jump ahead in time. Before the connection
+                    // has resumed, the Resume it is about to make fetches them.
+                    gap = _state.LastSequence is { } last && ann.Sequence > last + 1;
                     if (!gap)
                     {
                         await HandleLockedAsync(ann, live: true).ConfigureAwait(false);
@@ -387,9 +403,17 @@ public sealed class ZalsaRiaClient : IAsyncDisposable
                     _gate.Release();
                 }
 
-                if (gap)
+                if (gap && _resumed)
                 {
-                    await ResumeAsync(ct).ConfigureAwait(false);
+                    try
+                    {
+                        await ResumeAsync(ct).ConfigureAwait(false);
+                    }
+                    catch (Exception ex) when (!ct.IsCancellationRequested)
+                    {
+                        // The inbox is still read; the next gap or reconnect resumes again.
+                        Diagnostic?.Invoke($"resume failed: {ex.GetType().Name}: {ex.Message}");
+                    }
                 }
             }
         }
