@@ -67,7 +67,7 @@ public static class ChineseAmountVerbalizer
             // group under a thousand.
             var bridge = started && (gap || value < 1000);
             if (bridge) sb.Append('零');
-            sb.Append(unit.Length > 0 && value == 2 ? "两" : Group(value, leading: !started || bridge)).Append(unit);
+            sb.Append(unit.Length > 0 && value == 2 ? "两" : Group(value, leading: !started)).Append(unit);
             started = true;
             gap = false;
         }
