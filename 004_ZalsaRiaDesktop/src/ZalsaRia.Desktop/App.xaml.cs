@@ -147,6 +147,7 @@ public partial class App : Application, IAppCommands
         DispatcherUnhandledException += (_, ex) =>
         {
             ex.Handled = true;
+            LocalStore.Log($"unhandled: {ex.Exception}");
             _tray?.ShowBalloon(Brand.Name, Strings.Recovered, System.Windows.Forms.ToolTipIcon.Warning);
         };
 
@@ -560,7 +561,7 @@ public partial class App : Application, IAppCommands
         // done whenever they changed the time is what kept make the clock dead
         // until tomorrow while they were waiting for it.
         if (enabled && (!state.ClosingEnabled || state.ClosingTime != formatted)
-            && TimeOnly.FromDateTime(DateTime.Now) >= at)
+            && TimeOnly.FromDateTime(DateTime.Now) < at)
             state.LastClosingDay = DateOnly.FromDateTime(DateTime.Now).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
         state.ClosingEnabled = enabled;
         state.ClosingTime = formatted;

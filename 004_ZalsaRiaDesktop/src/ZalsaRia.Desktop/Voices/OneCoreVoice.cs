@@ -9,13 +9,14 @@ namespace ZalsaRia.Desktop;
 /// </summary>
 public sealed class OneCoreVoice : IDesktopVoice
 {
-    private readonly SpeechSynthesizer _synth = new();
+    private readonly SpeechSynthesizer _synth;
     private readonly ClipPlayer _player;
     private VoiceInformation? _voice;
 
     public OneCoreVoice(string? voiceName, AnnouncementLanguage lang, int volume, double rate)
     {
         if (SpeechSynthesizer.AllVoices.Count == 0) throw new InvalidOperationException("no OneCore voices");
+        _synth = new SpeechSynthesizer();
         Volume = volume;
         Rate = rate;
         // La velocidad va en la síntesis; el reproductor toca a velocidad normal.

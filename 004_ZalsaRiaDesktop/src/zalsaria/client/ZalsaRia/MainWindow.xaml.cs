@@ -638,6 +638,6 @@ public partial class MainWindow : Window
         // The log only exists once something has been logged; opening a path
         // that isn't there gives no feedback at all.
         if (File.Exists(LocalStore.LogPath))
-            _ = new Process { StartInfo = new ProcessStartInfo(LocalStore.LogPath) { UseShellExecute = true } }.Start();
+            Process.Start(new ProcessStartInfo(LocalStore.LogPath) { UseShellExecute = true })?.Dispose();
     }
 }
