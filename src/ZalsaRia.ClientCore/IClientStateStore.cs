@@ -1,7 +1,7 @@
 namespace ZalsaRia.ClientCore;
 
 /// <summary>
-/// Restart-safe resume state (§17.6). Sequences are persisted without timestamps/sender/message so the files stay
+/// Restart-safe resume state. Sequences are persisted without timestamps/sender/message so the files stay
 /// metadata-minimized. Implementations write atomically; a corrupt or unreadable file is treated as "fresh", never
 /// as an exception.
 /// </summary>
