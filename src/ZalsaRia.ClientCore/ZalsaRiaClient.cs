@@ -60,7 +60,7 @@ public sealed class ZalsaRiaClient : IAsyncDisposable
         // The default reconnect policy gives up after a few attempts, so a long outage would leave the app silently
         // disconnected. We always provide our own policy and keep retrying forever.
         _connection = new HubConnectionBuilder()
-            .WithUrl(new Uri(options.ServerUrl, "/hubs/events"), http =>
+            .WithUrl(new Uri(options.ServerUrl, EventsHubContract.Path), http =>
             {
                 http.AccessTokenProvider = options.AccessTokenProvider;
                 if (options.Transports is { } transports)
@@ -73,8 +73,8 @@ public sealed class ZalsaRiaClient : IAsyncDisposable
             .WithAutomaticReconnect(new ForeverBackoffPolicy())
             .Build();
 
-        _connection.On<TransferAnnouncement>("TransferConfirmed", a => _inbox.Writer.TryWrite(a));
-        _connection.On<AccountStatus>("AccountStatusChanged", s =>
+        _connection.On<TransferAnnouncement>(EventsHubContract.TransferConfirmed, a => _inbox.Writer.TryWrite(a));
+        _connection.On<AccountStatus>(EventsHubContract.AccountStatusChanged, s =>
         {
             _health = s.Health;
             if (_connection.State == HubConnectionState.Connected)
@@ -267,7 +267,7 @@ public sealed class ZalsaRiaClient : IAsyncDisposable
 
     private async Task RefreshDeviceInfoAsync(CancellationToken ct)
     {
-        var info = await _connection.InvokeAsync<DeviceInfo>("GetDeviceInfo", ct).ConfigureAwait(false);
+        var info = await _connection.InvokeAsync<DeviceInfo>(EventsHubContract.GetDeviceInfo, ct).ConfigureAwait(false);
         Device = info;
         Diagnostic?.Invoke($"connected as device {info.DeviceId} to account {info.DisplayName}");
         DeviceInfoChanged?.Invoke(info);
@@ -278,7 +278,7 @@ public sealed class ZalsaRiaClient : IAsyncDisposable
     {
         try
         {
-            var today = await _connection.InvokeAsync<TodaySummary>("GetToday", ct).ConfigureAwait(false);
+            var today = await _connection.InvokeAsync<TodaySummary>(EventsHubContract.GetToday, ct).ConfigureAwait(false);
             Diagnostic?.Invoke($"today: {today.Count} transfer(s){(today.Truncated ? " (list capped)" : "")}");
             TodayLoaded?.Invoke(today);
         }
@@ -302,7 +302,7 @@ public sealed class ZalsaRiaClient : IAsyncDisposable
         {
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
             timeout.CancelAfter(TimeSpan.FromSeconds(10));
-            var today = await _connection.InvokeAsync<TodaySummary>("GetToday", timeout.Token).ConfigureAwait(false);
+            var today = await _connection.InvokeAsync<TodaySummary>(EventsHubContract.GetToday, timeout.Token).ConfigureAwait(false);
             TodayLoaded?.Invoke(today);
             return today;
         }
@@ -325,7 +325,7 @@ public sealed class ZalsaRiaClient : IAsyncDisposable
         }
         try
         {
-            var plan = await _connection.InvokeAsync<PlanStatus>("GetPlan", _cts.Token).ConfigureAwait(false);
+            var plan = await _connection.InvokeAsync<PlanStatus>(EventsHubContract.GetPlan, _cts.Token).ConfigureAwait(false);
             Plan = plan;
             Diagnostic?.Invoke($"plan: {plan?.Kind.ToString() ?? "not charged"}");
             PlanLoaded?.Invoke(plan);
@@ -341,7 +341,7 @@ public sealed class ZalsaRiaClient : IAsyncDisposable
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            var result = await _connection.InvokeAsync<ResumeResult>("Resume", new ResumeRequest(_state.LastSequence, _state.LedgerEpoch), ct).ConfigureAwait(false);
+            var result = await _connection.InvokeAsync<ResumeResult>(EventsHubContract.Resume, new ResumeRequest(_state.LastSequence, _state.LedgerEpoch), ct).ConfigureAwait(false);
 
             // The server restarted against a fresh ledger (empty database). Its sequence numbers start over, so
             // the cursor we remember from this account is from a sequence space that no longer exists, and every
@@ -441,11 +441,10 @@ public sealed class ZalsaRiaClient : IAsyncDisposable
         // (so it is never retried) but nothing is spoken.
         if (!AnnouncementPhrase.TryCreate(a.Amount, a.Currency, Verbalizer, out var phrase))
         {
-            var rejected = new HandledEvent(a, EventOutcome.Rejected, null, now);
-            EventHandled?.Invoke(rejected);
+            EventHandled?.Invoke(new HandledEvent(a, EventOutcome.Rejected, null, now));
             if (_connection.State == HubConnectionState.Connected)
             {
-                _ = _connection.SendAsync("Ack", a.Sequence, CancellationToken.None);
+                _ = _connection.SendAsync(EventsHubContract.Ack, a.Sequence, CancellationToken.None);
             }
             return;
         }
@@ -460,17 +459,17 @@ public sealed class ZalsaRiaClient : IAsyncDisposable
         {
             outcome = EventOutcome.Muted;
         }
-        else if (_options.SpeakChannel is { } voice && !voice(a.Channel ?? "transfer"))
+        else if (_options.SpeakChannel is { } voice && !voice(a.Channel ?? PaymentChannels.Transfer))
         {
             // The per-channel voice switch: this inflow is shown but not announced.
             outcome = EventOutcome.VoiceOff;
         }
         else
         {
-            await _queue.EnqueueAsync(phrase!).ConfigureAwait(false);
+            await _queue.EnqueueAsync(phrase).ConfigureAwait(false);
         }
 
-        var handled = new HandledEvent(a, outcome, phrase!.Text, now);
+        var handled = new HandledEvent(a, outcome, phrase.Text, now);
         if (outcome == EventOutcome.Announced)
         {
             LastAnnounced = handled;
@@ -480,7 +479,7 @@ public sealed class ZalsaRiaClient : IAsyncDisposable
         if (_connection.State == HubConnectionState.Connected)
         {
             // Fire-and-forget: the store advances LastConfirmedSequence monotonically, so a lost ack is harmless.
-            _ = _connection.SendAsync("Ack", a.Sequence, CancellationToken.None);
+            _ = _connection.SendAsync(EventsHubContract.Ack, a.Sequence, CancellationToken.None);
         }
     }
 
