@@ -643,7 +643,6 @@ public partial class App : Application, IAppCommands
 
     private async Task RunClosingAsync(bool test)
     {
-        AnnouncementPhrase phrase = default!;
         try
         {
             // The total comes from the server so the client and the panel add
@@ -682,7 +681,7 @@ public partial class App : Application, IAppCommands
             _closingWindow.Show();
             _closingWindow.Activate();
 
-            if (ClosingPhrase.TryCreate(count, Language, ref phrase))
+            if (ClosingPhrase.TryCreate(count, Language, out var phrase))
             {
                 // A preview has to announce itself or it looks like nothing happened
                 if (test)
@@ -803,7 +802,7 @@ public partial class App : Application, IAppCommands
         _tray?.Dispose();
         if (_client is not null) await _client.DisposeAsync();
         if (_queue is not null) await _queue.DisposeAsync();
-        (_voice as IDisposable)?.Dispose();
+        _voice?.Dispose();
         _clips?.Dispose();
         Interlocked.Exchange(ref _pack, null)?.Dispose();
         _singleInstance?.ReleaseMutex();

@@ -77,7 +77,7 @@ public static class PlanText
                 t.PlanTrial, $"{(plan.Until is { } left ? t.PlanDaysLeft(PlanView.DaysLeft(left, today)) : "")}{(plan.Subscribed ? $" · {t.PlanAutoPay}" : "")}",
                 plan.Subscribed ? t.PlanView : t.PlanActivate),
             PlanKind.Paid => new(BannerTone.Ok, t.PlanPaid,
-                Discount(plan.Until is { } paidUntil ? string.Format(t.PlanPaidUntil, Day(paidUntil)) : "", ref plan, t),
+                Discount(plan.Until is { } paidUntil ? string.Format(t.PlanPaidUntil, Day(paidUntil)) : "", plan, t),
                 t.PlanView),
             PlanKind.Grace => new(BannerTone.Warn, t.PlanGrace,
                 plan.Until is { } graceUntil ? string.Format(t.PlanGraceUntil, Day(graceUntil)) : "",
@@ -89,7 +89,7 @@ public static class PlanText
 
     internal static string Day(DateTimeOffset d) => d.ToLocalTime().ToString("dd/MM", EsAr);
 
-    private static string Discount(string text, ref PlanStatus plan, UiStrings t)
+    private static string Discount(string text, PlanStatus plan, UiStrings t)
         => plan.DiscountPercent <= 0 || plan.DiscountPercent >= 100
             ? text
             : text + " · " + string.Format(t.PlanDiscount, plan.DiscountPercent);

@@ -103,17 +103,16 @@ public class PhraseTests
     [Fact]
     public void Closing_counts_payments_in_Spanish_only()
     {
-        AnnouncementPhrase phrase = null!;
-        Assert.True(ClosingPhrase.TryCreate(21, AnnouncementLanguage.Es, ref phrase));
+        Assert.True(ClosingPhrase.TryCreate(21, AnnouncementLanguage.Es, out var phrase));
         Assert.Equal("Cierre de caja. Hoy entraron veintiún cobros.", phrase.Text);
         Assert.True(ClosingPhrase.IsClosingKey(phrase.CacheKey));
         Assert.Equal("clips/cierre-21.mp3", VoicePackPlan.ClipFile(phrase));
-        Assert.True(ClosingPhrase.TryCreate(1, AnnouncementLanguage.Es, ref phrase));
+        Assert.True(ClosingPhrase.TryCreate(1, AnnouncementLanguage.Es, out phrase));
         Assert.Equal("Cierre de caja. Hoy entró un cobro.", phrase.Text);
-        Assert.True(ClosingPhrase.TryCreate(0, AnnouncementLanguage.Es, ref phrase));
+        Assert.True(ClosingPhrase.TryCreate(0, AnnouncementLanguage.Es, out phrase));
         Assert.DoesNotContain("$", phrase.Text);
-        Assert.False(ClosingPhrase.TryCreate(3, AnnouncementLanguage.Zh, ref phrase));
-        Assert.False(ClosingPhrase.TryCreate(-1, AnnouncementLanguage.Es, ref phrase));
+        Assert.False(ClosingPhrase.TryCreate(3, AnnouncementLanguage.Zh, out phrase));
+        Assert.False(ClosingPhrase.TryCreate(-1, AnnouncementLanguage.Es, out phrase));
         Assert.False(ClosingPhrase.IsClosingKey("es-AR|cierre|Spoken|3.00"));
     }
 

@@ -12,8 +12,9 @@ public static class ClosingPhrase
     public const int PackMaxCount = 100;
 
     /// <summary>False in a language without a spoken closing, and for a negative count.</summary>
-    public static bool TryCreate(int count, AnnouncementLanguage language, ref AnnouncementPhrase phrase)
+    public static bool TryCreate(int count, AnnouncementLanguage language, out AnnouncementPhrase phrase)
     {
+        phrase = null!;
         if (language != AnnouncementLanguage.Es || count < 0) return false;
         var text = count switch
         {
@@ -34,8 +35,7 @@ public static class ClosingPhrase
     {
         for (var count = 0; count <= PackMaxCount; count++)
         {
-            AnnouncementPhrase phrase = null!;
-            if (TryCreate(count, AnnouncementLanguage.Es, ref phrase)) yield return phrase;
+            if (TryCreate(count, AnnouncementLanguage.Es, out var phrase)) yield return phrase;
         }
     }
 }
