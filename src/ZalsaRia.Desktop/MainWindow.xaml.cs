@@ -267,7 +267,7 @@ public partial class MainWindow : Window
         List<HandledEvent> all;
         lock (App.Recent) all = App.Recent.ToList();
         var today = TodayList.ForDay(all, DateTime.Today);
-        var (shown, page, pages, first) = TodayList.Page(today, _historyPage, 10);
+        var (shown, page, pages, first) = TodayList.Page(today, _historyPage, TodayList.PageSize);
         _historyPage = page;
         var rows = shown.Select(e => ToRow(e, t)).ToList();
 
@@ -355,7 +355,7 @@ public partial class MainWindow : Window
                 ? string.Format(t.PremiumDownloading, premiumVoice.Percent)
                 : string.Format(t.PremiumReady, current);
         PremiumNote.Text = note ?? "";
-        PremiumNote.Foreground = (Brush)FindResource("MutedBrush");
+        PremiumNote.Foreground = Res("MutedBrush");
         PremiumNote.Visibility = note == null ? Visibility.Collapsed : Visibility.Visible;
         SettingsAccount.Text = $"{t.AccountLabel}: {_app.Account ?? "—"}";
     }
@@ -559,7 +559,7 @@ public partial class MainWindow : Window
     private void Rate_Checked(object sender, RoutedEventArgs e)
     {
         if (_loading) return;
-        _app.SetRate(sender == RateSlow ? 0.85 : sender == RateFast ? 1.20 : 1.0);
+        _app.SetRate(sender == RateSlow ? SpeakingRates.Slow : sender == RateFast ? SpeakingRates.Fast : SpeakingRates.Normal);
     }
 
     private void Voice_Changed(object sender, System.Windows.Controls.SelectionChangedEventArgs e)

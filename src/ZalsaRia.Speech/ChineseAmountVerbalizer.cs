@@ -32,10 +32,10 @@ public static class ChineseAmountVerbalizer
         var announceCents = options.Cents == CentsMode.Spoken && cents > 0;
 
         if (pesos == 0 && announceCents)
-            return Number(cents) + "分";
+            return Number(cents) + Cent;
 
         var sb = new StringBuilder(Number(pesos)).Append(Currency);
-        if (announceCents) sb.Append(Number(cents)).Append("分");
+        if (announceCents) sb.Append(Number(cents)).Append(Cent);
         return sb.ToString();
     }
 

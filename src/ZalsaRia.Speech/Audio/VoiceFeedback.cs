@@ -39,7 +39,7 @@ public static class VoiceFeedback
     /// <summary>The WhatsApp link; the support number unless another is given.</summary>
     public static Uri WhatsAppUrl(decimal amount, string phrase,
         AnnouncementLanguage language, string appVersion,
-        string number = VoiceFeedback.SupportWhatsApp)
+        string number = SupportWhatsApp)
         => new("https://wa.me/" + number +
             "?text=" + Uri.EscapeDataString(Message(amount, phrase, language, appVersion)));
 }

@@ -14,7 +14,7 @@ public static class VoicePackPlan
     public static IEnumerable<decimal> DefaultAmounts()
     {
         for (var n = 1; n <= 1000; n++) yield return n;
-        for (var n = 1010; n <= 100_000; n += 010) yield return n;
+        for (var n = 1010; n <= 100_000; n += 10) yield return n;
         for (var n = 100_100; n <= 1_000_000; n += 100) yield return n;
     }
 
