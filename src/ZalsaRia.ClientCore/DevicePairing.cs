@@ -19,8 +19,7 @@ public static class DevicePairing
         HttpResponseMessage response;
         try
         {
-            var uri = new Uri(serverUrl, Path);
-            response = await http.PostAsJsonAsync(uri, new { Code = code, DeviceName = deviceName }, ct);
+            response = await http.PostAsJsonAsync(new Uri(serverUrl, Path), new { Code = code, DeviceName = deviceName }, ct);
         }
         catch (HttpRequestException)
         {
