@@ -558,7 +558,7 @@ public partial class App : Application, IAppCommands
         // Moving the time later than now must not make it fire again *today* -
         // but moving it earlier than now must still be able to fire today,
         // which is exactly what someone testing this does. Marking today as
-        // done whenever they changed the time is what kept make the clock dead
+        // done whenever they changed the time is what kept the clock dead
         // until tomorrow while they were waiting for it.
         if (enabled && (!state.ClosingEnabled || state.ClosingTime != formatted)
             && TimeOnly.FromDateTime(DateTime.Now) < at)
